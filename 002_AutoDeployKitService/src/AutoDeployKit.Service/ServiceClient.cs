@@ -80,8 +80,8 @@ public sealed class ServiceClient : IDisposable
                             : JsonSerializer.SerializeToElement(args, args.GetType(), PipeProtocol.Json),
                     };
 
-                    PipeProtocol.WriteAsync(pipe, request).GetAwaiter().GetResult();
-                    var raw = PipeProtocol.ReadAsync(pipe).GetAwaiter().GetResult()
+                    PipeProtocol.WriteAsync(pipe, request, CancellationToken.None).GetAwaiter().GetResult();
+                    var raw = PipeProtocol.ReadAsync(pipe, CancellationToken.None).GetAwaiter().GetResult()
                               ?? throw new IOException("AutoDeployKit Service closed the connection.");
                     var response = JsonSerializer.Deserialize<PipeResponse>(raw, PipeProtocol.Json)
                                    ?? throw new IOException("Empty reply from AutoDeployKit Service.");

@@ -22,7 +22,7 @@ public sealed class ScheduleDto
     public string ItemName { get; set; } = "";
     public List<string> TargetLists { get; set; } = new();
     public List<string> Hosts { get; set; } = new();
-    public CredentialMode CredentialMode { get; set; } = CredentialMode.UseTargetListDefault;
+    public CredentialMode CredentialMode { get; set; } = CredentialMode.TargetListDefault;
     public long? CredentialProfileId { get; set; }
     public ScheduleRecurrence Recurrence { get; set; } = ScheduleRecurrence.Daily;
     public DateTime StartAt { get; set; } = DateTime.Now;

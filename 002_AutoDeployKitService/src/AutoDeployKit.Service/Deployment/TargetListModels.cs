@@ -12,11 +12,3 @@ public enum TargetReadyStatus
     Warning,
     Unreachable,
 }
-
-/// <summary>What an import resolved to for a single row.</summary>
-public enum TargetImportRowKind
-{
-    Added,
-    Duplicate,
-    Rejected,
-}

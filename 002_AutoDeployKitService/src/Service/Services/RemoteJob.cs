@@ -9,7 +9,7 @@ internal sealed class RemoteJob
     public const string BatchName = "run.cmd";
     public const string ResultName = "result.txt";
 
-    public List<(string Name, string SourcePath)> Files { get; } = [];
+    public List<(string SourcePath, string Name)> Files { get; } = [];
     public string CommandLine { get; set; } = "";
     public string BatchContent { get; set; } = "";
     public string? RemoteLogPath { get; set; }

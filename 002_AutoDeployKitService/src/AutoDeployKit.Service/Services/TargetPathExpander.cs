@@ -43,8 +43,9 @@ public static class TargetPathExpander
         return null;
     }
 
-    /// <summary>The template filled with typical Windows values ("%ProgramFiles%\App" → "C:\Program Files\App").</summary>
-    public static string PreviewExample(string template) => Expand(template, t => Examples.GetValueOrDefault(t));
+    /// <summary>The template filled with typical Windows values ("%ProgramFiles%\App" → "C:\Program Files\App");
+    /// an unknown token stays as typed, since the preview is shown while the operator types.</summary>
+    public static string PreviewExample(string template) => Expand(template, t => Examples.GetValueOrDefault(t) ?? "%" + t + "%");
 
     /// <summary>Fills every %Token% through <paramref name="lookup"/>; throws when the target does not know a token.</summary>
     public static string Expand(string template, Func<string, string?> lookup) =>

@@ -13,7 +13,7 @@ public sealed class TargetListFile
     public const string FormatName = "AutoDeployKit-TargetLists";
     public const int CurrentVersion = 1;
 
-    public string Format { get; set; } = FormatName;
+    public string Format { get; set; } = "";   // a file without it is not ours; Serialize writes FormatName
     public int Version { get; set; } = CurrentVersion;
     public DateTime ExportedAt { get; set; } = DateTime.Now;
     public List<TargetList> Lists { get; set; } = new();
@@ -145,7 +145,7 @@ public sealed class TargetListStore
     }
 
     private static string Serialize(IEnumerable<TargetList> lists) =>
-        JsonSerializer.Serialize(new TargetListFile { Lists = lists.Select(l => l.Clone()).ToList() }, JsonOptions);
+        JsonSerializer.Serialize(new TargetListFile { Format = TargetListFile.FormatName, Lists = lists.Select(l => l.Clone()).ToList() }, JsonOptions);
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {

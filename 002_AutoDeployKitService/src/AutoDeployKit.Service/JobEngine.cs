@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using AutoDeployKit.Models;
 using AutoDeployKit.Services;
 using AutoDeployKit.Shared;
+using Microsoft.Extensions.Hosting;
 
 namespace AutoDeployKit.ServiceHost;
 
@@ -138,7 +139,7 @@ public sealed class JobEngine : BackgroundService
         var snapshot = new JobSnapshot();
         var packagePath = "";
 
-        if (s.ItemKind == SoftwareItemKind.Package)
+        if (s.ItemKind == JobItemKind.Package)
         {
             snapshot.Package = _db.FindPackage(s.ItemName)
                 ?? throw new ArgumentException($"The package \"{s.ItemName}\" no longer exists.");
@@ -273,7 +274,7 @@ public sealed class JobEngine : BackgroundService
                 t.Status == "Pending" || (t.Status == "WaitingRetry" && (t.NextRetryAt ?? now) <= now)).ToList();
             if (todo.Count == 0) { _db.RecomputeJobStatus(jobId); return; }
 
-            _db.SetJobStatus(jobId, "Running", markStarted: true);
+            _db.SetJobStatus(jobId, "Running", started: true);
             ServiceLog.Info($"Job {jobId} \"{job.Name}\": {todo.Count} target(s), {job.Concurrency} at a time, credentials: {job.CredentialLabel}.");
 
             // One target per concurrency slot. Every target gets its own
@@ -328,7 +329,7 @@ public sealed class JobEngine : BackgroundService
                 return;
             }
 
-            if (job.ItemKind == SoftwareItemKind.Package)
+            if (job.ItemKind == JobItemKind.Package)
             {
                 var package = job.Snapshot.Package!;
 

@@ -358,7 +358,7 @@ FROM credential_profiles p ORDER BY p.name COLLATE NOCASE",
         var books = Query(c, "SELECT id,name,description,updated_at FROM runbooks ORDER BY name COLLATE NOCASE",
             r => new RunbookDto { Id = r.GetInt64(0), Name = r.GetString(1), Description = r.GetString(2), UpdatedAt = Date(r, "updated_at") ?? DateTime.MinValue });
         var steps = Query(c, "SELECT runbook_id,kind,package_name,stop_on_error,reboot_wait_minutes FROM runbook_steps ORDER BY runbook_id, ord",
-            r => (r.GetInt64(0), new RunbookStepDto { Kind = Enum.TryParse<RunbookStepKind>(r.GetString(1), out var k) ? k : RunbookStepKind.InstallPackage, PackageName = r.IsDBNull(2) ? null : r.GetString(2), StopOnError = r.GetInt64(3) != 0, RebootWaitMinutes = (int)r.GetInt64(4) }));
+            r => (r.GetInt64(0), new RunbookStepDto { Kind = Enum.TryParse<RunbookStepKind>(r.GetString(1), out var k) ? k : RunbookStepKind.Package, PackageName = r.IsDBNull(2) ? null : r.GetString(2), StopOnError = r.GetInt64(3) != 0, RebootWaitMinutes = (int)r.GetInt64(4) }));
         foreach (var b in books) b.Steps = steps.Where(s => s.Item1 == b.Id).Select(s => s.Item2).ToList();
         return books;
     }
@@ -383,7 +383,7 @@ FROM credential_profiles p ORDER BY p.name COLLATE NOCASE",
         var ord = 0;
         foreach (var s in rb.Steps)
             Exec(c, t, "INSERT INTO runbook_steps(runbook_id,ord,kind,package_name,stop_on_error,reboot_wait_minutes) VALUES($i,$o,$k,$p,$s,$w)",
-                ("$i", id), ("$o", ord++), ("$k", s.Kind.ToString()), ("$p", s.Kind == RunbookStepKind.InstallPackage ? s.PackageName : null), ("$s", s.StopOnError ? 1 : 0), ("$w", Math.Clamp(s.RebootWaitMinutes, 1, 240)));
+                ("$i", id), ("$o", ord++), ("$k", s.Kind.ToString()), ("$p", s.Kind == RunbookStepKind.Package ? s.PackageName : null), ("$s", s.StopOnError ? 1 : 0), ("$w", Math.Clamp(s.RebootWaitMinutes, 1, 240)));
         t.Commit();
         return id;
     }
@@ -493,7 +493,7 @@ VALUES($n,$e,$k,$in,$tl,$h,$cm,$cp,$r,$sa,$dw,$dm,$c,$ro,$ri,$re,$nr,$by,$u)", a
     public AccessSettingsDto GetAccess()
     {
         using var c = Open();
-        var mode = Enum.TryParse<AccessMode>(GetSetting("access.mode"), out var m) ? m : AccessMode.AnyWithConsent;
+        var mode = Enum.TryParse<AccessMode>(GetSetting("access.mode"), out var m) ? m : AccessMode.Administrators;
         var entries = Query(c, "SELECT sid,name,kind FROM access_entries ORDER BY name COLLATE NOCASE",
             r => new AccessEntryDto { Sid = r.GetString(0), Name = r.GetString(1), Kind = r.GetString(2) });
         return new AccessSettingsDto { Mode = mode, Entries = entries };
@@ -603,7 +603,7 @@ VALUES($id,$src,$sid,$n,$k,$in,$pp,$st,$c,$cc,$cm,$cp,$cl,$by,$ro,$ri,$re,$snap)
             Id = Str(r, "id")!, Source = Str(r, "source") ?? "", ScheduleId = Long(r, "schedule_id"), Name = Str(r, "name") ?? "",
             ItemKind = Enum.TryParse<JobItemKind>(Str(r, "item_kind"), out var k) ? k : JobItemKind.Package, ItemName = Str(r, "item_name") ?? "",
             PackagePath = Str(r, "package_path") ?? "", Status = Str(r, "status") ?? "", CreatedAt = Date(r, "created_at") ?? DateTime.Now,
-            Concurrency = Int(r, "concurrency"), CredentialMode = Enum.TryParse<CredentialMode>(Str(r, "credential_mode"), out var cm) ? cm : CredentialMode.SessionCredential,
+            Concurrency = Int(r, "concurrency"), CredentialMode = Enum.TryParse<CredentialMode>(Str(r, "credential_mode"), out var cm) ? cm : CredentialMode.TargetListDefault,
             CredentialProfileId = Long(r, "credential_profile_id"), CredentialLabel = Str(r, "credential_label") ?? "", RequestedBy = Str(r, "requested_by") ?? "",
             RetryOffline = Bool(r, "retry_offline"), RetryIntervalMinutes = Int(r, "retry_interval_minutes"), RetryExpiresAt = Date(r, "retry_expires_at"),
             Snapshot = JsonSerializer.Deserialize<JobSnapshot>(Str(r, "snapshot") ?? "{}", EntryJson) ?? new(),

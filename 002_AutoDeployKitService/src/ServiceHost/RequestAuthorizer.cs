@@ -10,4 +10,4 @@ namespace AutoDeployKit.ServiceHost;
 /// <param name="Reason">
 /// Explains the decision.
 /// </param>
-public sealed record AccessDecision(bool Allowed, bool CanManageAccess, string Reason);
+public sealed record AccessDecision(bool Allowed, bool CanManageAccess, string Reason = "");

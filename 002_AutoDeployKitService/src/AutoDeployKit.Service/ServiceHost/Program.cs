@@ -26,7 +26,7 @@ public static class Program
 
         DataPaths.Ensure();
         ServiceLog.Init(DataPaths.LogFolder);
-        ServiceLog.Info($"AutoDeployKit Service {RequestHandler.Version} starting as {WindowsIdentity.GetCurrent().Name}{(WindowsServiceHelpers.IsWindowsService() ? " (Windows service)" : " (console)")}{(TestMode ? " [test mode]" : "")}.");
+        ServiceLog.Info($"AutoDeployKit Service {RequestHandler.Version} starting as {(OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName)}{(WindowsServiceHelpers.IsWindowsService() ? " (Windows service)" : " (console)")}{(TestMode ? " [test mode]" : "")}.");
 
         // --- database + one-time 1.5 import before anything listens, so the first client sees the imported data ---
         var db = new Database(DataPaths.DatabasePath);

@@ -131,7 +131,7 @@ public sealed class RequestHandler
                 {
                     var secret = _db.GetProfileSecret(p.Id);
                     var why = "Missing.";
-                    p.CanDecrypt = secret is not null && CredentialVault.CanDecrypt(secret.Value.Blob, secret.Value.ProtectedBy, out why);
+                    p.CanDecrypt = secret is not null && CredentialVault.CanDecrypt(secret.Value.Secret, secret.Value.ProtectedBy, out why);
                     p.Problem = p.CanDecrypt ? null : why;
                 }
                 return Ok(list);
@@ -168,11 +168,11 @@ public sealed class RequestHandler
                     if (req.Id > 0)
                     {
                         var secret = _db.GetProfileSecret(req.Id) ?? throw new KeyNotFoundException("The profile was not found.");
-                        if (!CredentialVault.CanDecrypt(secret.Blob, secret.ProtectedBy, out var why)) throw new ArgumentException(why);
-                        cred = CredentialVault.Open(secret.UserName, secret.Blob);
+                        if (!CredentialVault.CanDecrypt(secret.Secret, secret.ProtectedBy, out var why)) throw new ArgumentException(why);
+                        cred = CredentialVault.Open(secret.UserName, secret.Secret);
                         asWho = secret.UserName;
                     }
-                    var result = TargetTester.TestAsync(req.Host.Trim(), cred, usePing: true).GetAwaiter().GetResult();
+                    var result = TargetTester.TestAsync(req.Host.Trim(), cred, includeCredentialCheck: true, CancellationToken.None).GetAwaiter().GetResult();
                     return Ok(new ProfileTestResult
                     {
                         Host = req.Host.Trim(), Overall = result.OverallText, Share = result.ShareText, Wmi = result.WmiText,
@@ -310,7 +310,7 @@ public sealed class RequestHandler
                     BuildId = AppVersion.BuildId,
                     BuildDateUtc = AppVersion.BuildDateUtc,
                     MachineName = Environment.MachineName,
-                    ServiceAccount = WindowsIdentity.GetCurrent().Name,
+                    ServiceAccount = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName,
                     RunningAsWindowsService = WindowsServiceHelpers.IsWindowsService(),
                     DatabasePath = _db.Path_,
                     StartedAt = _startedAt,

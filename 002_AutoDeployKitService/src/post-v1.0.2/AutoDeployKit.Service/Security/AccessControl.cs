@@ -35,7 +35,7 @@ public static class AccessControl
         if (AdminOnlyOps.Contains(op) && !caller.IsAdmin)
             return new AccessDecision(false, admin, "Only a local Administrator (app running elevated) can change this setting.");
 
-        if (settings.Mode == AccessMode.AdminOnly)
+        if (settings.Mode == AccessMode.Administrators)
         {
             if (!caller.IsAdmin)
                 return new AccessDecision(false, false, "AutoDeployKit Service only accepts local Administrators. Run AutoDeployKit as administrator (right-click > Run as administrator).");

@@ -325,7 +325,7 @@ public partial class MainWindow : Window
     private void Schedules_Click(object sender, RoutedEventArgs e)
     {
         if (!Ui.RequireService(this, "Schedules")) return;
-        new SchedulesWindow((string)null) { Owner = this }.ShowDialog();
+        new SchedulesWindow(null) { Owner = this }.ShowDialog();
         RefreshServiceStatus();
     }
 
@@ -1442,11 +1442,11 @@ public partial class MainWindow : Window
 
         public int TargetCount => Job.Targets.Count;
 
-        public int Succeeded => Job.Targets.Count(t => t.Status is DeploymentStatus.Succeeded
-            or DeploymentStatus.RebootRequired or DeploymentStatus.Rebooted);
+        public int Succeeded => Job.Targets.Count(t => t.Status is DeploymentStatus.Installed
+            or DeploymentStatus.InstalledRebootRequired or DeploymentStatus.InstalledRebooting);
 
         public int Failed => Job.Targets.Count(t => t.Status is DeploymentStatus.Failed
-            or DeploymentStatus.Unreachable or DeploymentStatus.AccessDenied or DeploymentStatus.TimedOut);
+            or DeploymentStatus.ConnectionFailed or DeploymentStatus.CopyFailed or DeploymentStatus.TimedOut);
 
         public int Cancelled => Job.Targets.Count(t => t.Status == DeploymentStatus.Cancelled);
 

@@ -176,7 +176,7 @@ public partial class RunbooksWindow : Window
             MessageBox.Show(this, "Save the runbook first.", "Runbook", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        new SchedulesWindow(book.Name) { Owner = this }.ShowDialog();
+        new SchedulesWindow(new SchedulePrefill { Kind = JobItemKind.Runbook, ItemName = book.Name }) { Owner = this }.ShowDialog();
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();

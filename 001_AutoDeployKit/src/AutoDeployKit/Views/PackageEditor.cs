@@ -30,6 +30,7 @@ namespace AutoDeployKit
         private bool _loading;
         private bool _settingLog;
         private bool _logAutoFilled = true;
+        private bool _quietRead;        // TryRead(focusInvalid: false): no message, focus stays put
         private string _originalName;   // name the package had when loaded, so a rename doesn't orphan it
 
         public PackageEditor()
@@ -169,8 +170,9 @@ namespace AutoDeployKit
         /// <summary>
         /// Reads the form and validates it. Returns null (and shows why) when something is wrong.
         /// </summary>
-        public PackageEntry TryRead(bool requireFile = true)
+        public PackageEntry TryRead(bool requireFile = true, bool focusInvalid = true)
         {
+            _quietRead = !focusInvalid;
             string name = NameBox.Text.Trim();
             if (name.Length == 0) return Fail("Enter a name for this package.", NameBox);
 
@@ -543,6 +545,7 @@ namespace AutoDeployKit
         /// <summary>Shows a message, focuses the field, and returns null for TryRead's early return.</summary>
         private PackageEntry Fail(string message, Control focus)
         {
+            if (_quietRead) return null;
             MessageBox.Show(Window.GetWindow(this), message, "Check your entries", MessageBoxButton.OK, MessageBoxImage.Warning);
             focus.Focus();
             return null;

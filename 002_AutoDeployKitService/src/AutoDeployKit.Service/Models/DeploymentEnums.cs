@@ -18,6 +18,7 @@ public enum DeploymentStatus
     CopyFailed,
     TimedOut,
     Cancelled,
+    Queued,
 }
 
 public enum InstallCheckType

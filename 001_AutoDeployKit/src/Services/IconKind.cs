@@ -1,0 +1,35 @@
+namespace AutoDeployKit;
+
+/// <summary>The app's icons, one drawing each in <see cref="ColorDrawings"/>.</summary>
+public enum IconKind
+{
+    Add,
+    NewPackage,
+    PackageRoot,
+    PackageGeneric,
+    PackageMsi,
+    PackageExe,
+    PackagePowerShell,
+    PackageBatch,
+    PackageFileCopy,
+    PackageRegistry,
+    Deploy,
+    NewTargetList,
+    TargetLists,
+    TargetList,
+    NewFolder,
+    Folder,
+    FolderOpen,
+    Import,
+    Export,
+    Schedule,
+    Help,
+    HelpBook,
+    Welcome,
+    History,
+    TestConnection,
+    Runbook,
+    CredentialProfile,
+    Settings,
+    Jobs,
+}

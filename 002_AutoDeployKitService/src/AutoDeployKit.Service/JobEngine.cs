@@ -533,7 +533,7 @@ public sealed class JobEngine : BackgroundService
     /// </summary>
     private (bool back, string message) RebootAndWait(string host, RemoteCredential? credential, int waitMinutes, CancellationToken ct)
     {
-        if (IsLocal(host))
+        if (TargetName.IsLocal(host))
             return (false, "skipped - AutoDeployKit will not restart the PC it runs on");
 
         var bootBefore = LastBoot(host, credential);
@@ -617,7 +617,7 @@ public sealed class JobEngine : BackgroundService
             EnablePrivileges = true,
             Timeout = TimeSpan.FromSeconds(20),
         };
-        var local = IsLocal(host);
+        var local = TargetName.IsLocal(host);
         if (!local && credential != null && !credential.IsEmpty)
         {
             options.Username = credential.UserName;
@@ -634,13 +634,6 @@ public sealed class JobEngine : BackgroundService
             return client.ConnectAsync(host, port).Wait(TimeSpan.FromSeconds(2)) && client.Connected;
         }
         catch { return false; }
-    }
-
-    private static bool IsLocal(string host)
-    {
-        if (string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)) return true;
-        if (string.Equals(host.Split('.')[0], Environment.MachineName, StringComparison.OrdinalIgnoreCase)) return true;
-        return System.Net.IPAddress.TryParse(host, out var ip) && System.Net.IPAddress.IsLoopback(ip);
     }
 
     private static string ProfileLabel(long? id, Dictionary<long, CredentialProfileDto> profiles) =>

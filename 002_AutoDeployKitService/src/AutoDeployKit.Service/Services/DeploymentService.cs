@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Net;
 using AutoDeployKit.Models;
 using AutoDeployKit.Shared;
 
@@ -75,7 +74,7 @@ public sealed class DeploymentService
             progress?.Report(DeploymentPhase.Connecting);
             ConnectivityChecker.Verify(host, logger, cancellationToken);
 
-            var local = IsLocal(host);
+            var local = TargetName.IsLocal(host);
             if (!local && request.Credential is { IsEmpty: false } credential)
                 share = OpenAdminShare(host, credential, logger);
 
@@ -474,10 +473,4 @@ public sealed class DeploymentService
                                 + $"No copy of the log could be kept on this PC: {ex.Message}";
         }
     }
-
-    /// <summary>localhost, a loopback address or this PC's own name.</summary>
-    private static bool IsLocal(string host) =>
-        string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(host.Split('.')[0], Environment.MachineName, StringComparison.OrdinalIgnoreCase)
-        || (IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip));
 }

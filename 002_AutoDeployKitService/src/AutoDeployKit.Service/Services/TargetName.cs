@@ -25,6 +25,12 @@ public static class TargetName
         return labels.All(Label.IsMatch) && !labels[^1].All(char.IsDigit);
     }
 
+    /// <summary>localhost, a loopback address or this PC's own name.</summary>
+    public static bool IsLocal(string host) =>
+        string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(host.Split('.')[0], Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+        || (IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip));
+
     /// <summary>Splits typed or pasted text into hosts: one per line or separated by commas, semicolons or spaces;
     /// trimmed, duplicates dropped (case-insensitive), invalid entries returned in <paramref name="rejected"/>.</summary>
     public static List<string> ParseList(string? text, out List<string> rejected)

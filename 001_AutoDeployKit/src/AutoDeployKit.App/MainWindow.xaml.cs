@@ -478,7 +478,7 @@ public partial class MainWindow : Window
             var menu = new ContextMenu();
             var pkg = title;
             var deploy = new MenuItem { Header = "Deploy Now..." };
-            deploy.Click += (_, _) => { SelectByKey("pkg:" + pkg); ShowSelection(); DeployNow_Click(this, new RoutedEventArgs()); };
+            deploy.Click += (_, _) => { if (!ConfirmLeavePackage()) return; SelectByKey("pkg:" + pkg); ShowSelection(); DeployNow_Click(this, new RoutedEventArgs()); };
             var scheduleItem = new MenuItem { Header = "Schedule..." };
             scheduleItem.Click += (_, _) => SchedulePackage(pkg);
             menu.Items.Add(deploy);

@@ -37,6 +37,7 @@ public partial class SchedulesWindow : Window
     public SchedulesWindow(SchedulePrefill? prefill)
     {
         InitializeComponent();
+        CredentialBox.ItemsSource = CredentialChoice.Build(_profiles);
         Loaded += async (_, _) =>
         {
             await ReloadAsync();

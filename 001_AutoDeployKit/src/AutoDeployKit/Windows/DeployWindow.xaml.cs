@@ -466,7 +466,7 @@ public partial class DeployWindow : Window
             }
         }
 
-        var job = CompletedJob ?? new HistoryJob
+        var job = (replaceRows ? null : CompletedJob) ?? new HistoryJob
         {
             Id = Guid.NewGuid().ToString("N"),
             StartedAt = DateTime.Now,

@@ -42,6 +42,8 @@ public partial class JobsWindow : Window
                 new JobsQuery { Limit = 300, FailedOnly = FailedOnlyBox.IsChecked == true });
             var schedules = await _svc.CallAsync<List<ScheduleDto>>("schedules.list");
 
+            var unreadFailures = jobs.Count(j => j.Status == "Failed" && !j.Acknowledged);
+
             // By default only unfinished work - "Queued", "Running", or
             // "WaitingRetry" jobs.
             if (FailedOnlyBox.IsChecked != true && FinishedBox.IsChecked != true)
@@ -61,7 +63,6 @@ public partial class JobsWindow : Window
             if (pick != null) JobGrid.SelectedItem = pick;
             else if (jobs.Count > 0) JobGrid.SelectedIndex = 0;
 
-            var unreadFailures = jobs.Count(j => j.Status == "Failed" && !j.Acknowledged);
             StatusLine.Text =
                 (FailedOnlyBox.IsChecked == true || FinishedBox.IsChecked == true ? "" : "Live queue: ") +
                 $"{jobs.Count} job(s) shown, {jobs.Count(j => j.Status is "Running" or "Queued")} running, " +

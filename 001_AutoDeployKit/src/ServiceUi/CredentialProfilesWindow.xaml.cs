@@ -41,7 +41,7 @@ public partial class CredentialProfilesWindow : Window
         StatusLine.Text = $"{_profiles.Count} profile(s). Stored encrypted in AutoDeployKit Service's database on {_svc.Hello?.MachineName}.";
 
         long? id = select ?? _editing?.Id;
-        Row? row = rows.FirstOrDefault(r => r.P.Id == id);
+        Row? row = rows.FirstOrDefault(r => r.Profile.Id == id);
         if (row != null)
         {
             ProfileGrid.SelectedItem = row;
@@ -60,7 +60,7 @@ public partial class CredentialProfilesWindow : Window
     {
         if (ProfileGrid.SelectedItem is Row row)
         {
-            Load(row.P);
+            Load(row.Profile);
         }
     }
 
@@ -182,7 +182,7 @@ public partial class CredentialProfilesWindow : Window
     {
         public Row(CredentialProfileDto p)
         {
-            P = p;
+            Profile = p;
             if (p.CanDecrypt)
             {
                 PillBg = Ui.GreenBg;
@@ -196,13 +196,13 @@ public partial class CredentialProfilesWindow : Window
             PillText = "Needs password";
         }
 
-        public CredentialProfileDto P { get; }
+        public CredentialProfileDto Profile { get; }
         public Brush PillBg { get; }
         public Brush PillFg { get; }
         public string PillText { get; }
 
-        public string UsedBy => $"{P.UsedByLists} list(s), {P.UsedBySchedules} schedule(s)";
+        public string UsedBy => $"{Profile.UsedByLists} list(s), {Profile.UsedBySchedules} schedule(s)";
 
-        public string Changed => P.UpdatedAt == DateTime.MinValue ? "" : P.UpdatedAt.ToString("g");
+        public string Changed => Profile.UpdatedAt == DateTime.MinValue ? "" : Profile.UpdatedAt.ToString("g");
     }
 }

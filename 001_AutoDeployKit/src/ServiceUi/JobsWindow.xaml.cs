@@ -59,7 +59,7 @@ public partial class JobsWindow : Window
             // Jobs (preserve the selection across refreshes)
             var keep = _selectedId;
             JobGrid.ItemsSource = jobs.Select(j => new JobRow(j)).ToList();
-            var pick = (JobGrid.ItemsSource as List<JobRow>)?.FirstOrDefault(r => r.J.Id == keep);
+            var pick = (JobGrid.ItemsSource as List<JobRow>)?.FirstOrDefault(r => r.Job.Id == keep);
             if (pick != null) JobGrid.SelectedItem = pick;
             else if (jobs.Count > 0) JobGrid.SelectedIndex = 0;
 
@@ -80,9 +80,9 @@ public partial class JobsWindow : Window
     private async void JobGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (JobGrid.SelectedItem is not JobRow row) return;
-        if (_selectedId == row.J.Id && TargetGrid.ItemsSource != null) return;
-        _selectedId = row.J.Id;
-        await LoadTargetsAsync(row.J.Id);
+        if (_selectedId == row.Job.Id && TargetGrid.ItemsSource != null) return;
+        _selectedId = row.Job.Id;
+        await LoadTargetsAsync(row.Job.Id);
     }
 
     private async Task LoadTargetsAsync(string id)
@@ -148,26 +148,26 @@ public partial class JobsWindow : Window
 
     private sealed class UpcomingRow
     {
-        public UpcomingRow(ScheduleDto s) => S = s;
-        public ScheduleDto S { get; }
-        public string Next => Ui.When(S.NextRunAt);
-        public string What => (S.ItemKind == JobItemKind.Runbook ? "Runbook: " : "") + S.ItemName;
-        public string Repeats => S.Recurrence.ToString();
+        public UpcomingRow(ScheduleDto s) => Schedule = s;
+        public ScheduleDto Schedule { get; }
+        public string Next => Ui.When(Schedule.NextRunAt);
+        public string What => (Schedule.ItemKind == JobItemKind.Runbook ? "Runbook: " : "") + Schedule.ItemName;
+        public string Repeats => Schedule.Recurrence.ToString();
     }
 
     private sealed class JobRow
     {
         public JobRow(JobDto j)
         {
-            J = j;
+            Job = j;
             (PillBg, PillFg, PillText) = Ui.Pill(j.Status);
             if (j.Status == "Failed" && !j.Acknowledged) PillText = "Failed (new)";
         }
-        public JobDto J { get; }
-        public string Created => J.CreatedAt.ToString("MM/dd h:mm tt");
-        public string What => (J.ItemKind == JobItemKind.Runbook ? "Runbook: " : "") + J.ItemName;
-        public string Source => J.Source switch { "DeployNow" => "Deploy Now", "RunNow" => "Run now", _ => J.Source };
-        public string Counts => $"{J.Succeeded} / {J.Failed} / {J.Waiting}  of {J.Total}";
+        public JobDto Job { get; }
+        public string Created => Job.CreatedAt.ToString("MM/dd h:mm tt");
+        public string What => (Job.ItemKind == JobItemKind.Runbook ? "Runbook: " : "") + Job.ItemName;
+        public string Source => Job.Source switch { "DeployNow" => "Deploy Now", "RunNow" => "Run now", _ => Job.Source };
+        public string Counts => $"{Job.Succeeded} / {Job.Failed} / {Job.Waiting}  of {Job.Total}";
         public Brush? PillBg { get; }
         public Brush? PillFg { get; }
         public string PillText { get; }
@@ -177,12 +177,12 @@ public partial class JobsWindow : Window
     {
         public TargetRow(JobTargetDto t)
         {
-            T = t;
+            Target = t;
             (PillBg, PillFg, PillText) = Ui.Pill(t.Status);
         }
-        public JobTargetDto T { get; }
-        public string NextRetry => T.NextRetryAt.HasValue ? T.NextRetryAt.Value.ToString("MM/dd h:mm tt") : "";
-        public string Details => string.IsNullOrWhiteSpace(T.Steps) ? T.Message : T.Message + "\n" + T.Steps;
+        public JobTargetDto Target { get; }
+        public string NextRetry => Target.NextRetryAt.HasValue ? Target.NextRetryAt.Value.ToString("MM/dd h:mm tt") : "";
+        public string Details => string.IsNullOrWhiteSpace(Target.Steps) ? Target.Message : Target.Message + "\n" + Target.Steps;
         public Brush? PillBg { get; }
         public Brush? PillFg { get; }
         public string PillText { get; }

@@ -85,7 +85,7 @@ public partial class SchedulesWindow : Window
         // Keep the editor open on the same schedule that was just saved, and put the
         // selection back on it, so a save doesn't make the thing you edited disappear.
         long? target = select ?? _editing?.Id;
-        if (((List<Row>?)ScheduleGrid.ItemsSource)?.FirstOrDefault(r => r.S.Id == target) is { } keep)
+        if (((List<Row>?)ScheduleGrid.ItemsSource)?.FirstOrDefault(r => r.Schedule.Id == target) is { } keep)
             ScheduleGrid.SelectedItem = keep;
         else if (_schedules.Count > 0 && _editing == null)
             ScheduleGrid.SelectedIndex = 0;
@@ -95,7 +95,7 @@ public partial class SchedulesWindow : Window
 
     private void Grid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (ScheduleGrid.SelectedItem is Row r) Load(r.S);
+        if (ScheduleGrid.SelectedItem is Row r) Load(r.Schedule);
     }
 
     private void New_Click(object sender, RoutedEventArgs e) => NewSchedule();
@@ -310,7 +310,7 @@ public partial class SchedulesWindow : Window
     {
         public Row(ScheduleDto s, List<CredentialProfileDto> profiles)
         {
-            S = s;
+            Schedule = s;
             (PillBg, PillFg, PillText) = Ui.Pill(s.LastJobStatus ?? "");
             if (s.LastJobStatus == null) PillText = s.LastRunAt == null ? "Not run yet" : "—";
             Credentials = s.CredentialMode switch
@@ -320,13 +320,13 @@ public partial class SchedulesWindow : Window
                 _ => "Target list default",
             };
         }
-        public ScheduleDto S { get; }
-        public string EnabledText => S.Enabled ? "Yes" : "No";
-        public string Name => S.Name;
-        public string What => (S.ItemKind == JobItemKind.Runbook ? "Runbook: " : "") + S.ItemName;
-        public string Targets => string.Join(", ", S.TargetLists.Concat(S.Hosts));
-        public string When => ScheduleMath.Describe(S);
-        public string Next => S.Enabled ? Ui.When(S.NextRunAt) : "Disabled";
+        public ScheduleDto Schedule { get; }
+        public string EnabledText => Schedule.Enabled ? "Yes" : "No";
+        public string Name => Schedule.Name;
+        public string What => (Schedule.ItemKind == JobItemKind.Runbook ? "Runbook: " : "") + Schedule.ItemName;
+        public string Targets => string.Join(", ", Schedule.TargetLists.Concat(Schedule.Hosts));
+        public string When => ScheduleMath.Describe(Schedule);
+        public string Next => Schedule.Enabled ? Ui.When(Schedule.NextRunAt) : "Disabled";
         public Brush PillBg { get; }
         public Brush PillFg { get; }
         public string PillText { get; }

@@ -29,12 +29,12 @@ public partial class HistoryDetailWindow : Window
             return;
         }
 
-        var p = row.T.LocalLogCopyPath;
+        var p = row.Item.LocalLogCopyPath;
         if (string.IsNullOrWhiteSpace(p) || !System.IO.File.Exists(p))
         {
             MessageBox.Show(this,
                 "There is no log copy on this PC for that target." +
-                (string.IsNullOrWhiteSpace(row.T.LogFilePath) ? "" : "\n\nThe log on the target is: " + row.T.LogFilePath),
+                (string.IsNullOrWhiteSpace(row.Item.LogFilePath) ? "" : "\n\nThe log on the target is: " + row.Item.LogFilePath),
                 "Open log", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -53,12 +53,12 @@ public partial class HistoryDetailWindow : Window
 
     private sealed class Row
     {
-        public Row(HistoryTarget t) { T = t; }
-        public HistoryTarget T { get; }
-        public string Target => T.Target;
-        public string StatusText => T.StatusText;
-        public int? ExitCode => T.ExitCode;
-        public string Message => T.Message;
-        public string Counts => T.ItemsDone.HasValue ? $"{T.ItemsDone} done, {T.ItemsSkipped ?? 0} skipped/unchanged, {T.ItemsFailed ?? 0} failed" : "";
+        public Row(HistoryTarget item) { Item = item; }
+        public HistoryTarget Item { get; }
+        public string Target => Item.Target;
+        public string StatusText => Item.StatusText;
+        public int? ExitCode => Item.ExitCode;
+        public string Message => Item.Message;
+        public string Counts => Item.ItemsDone.HasValue ? $"{Item.ItemsDone} done, {Item.ItemsSkipped ?? 0} skipped/unchanged, {Item.ItemsFailed ?? 0} failed" : "";
     }
 }

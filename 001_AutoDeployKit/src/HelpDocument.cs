@@ -110,10 +110,10 @@ public static class HelpDocument
     public static FrameworkElement BuildView(IEnumerable<HelpSection> sections, string? highlight = null)
     {
         var page = new StackPanel { Margin = new Thickness(18, 12, 18, 24) };
-        var accent = new SolidColorBrush(Color.FromRgb(27, 42, 56));
-        var accentSoft = new SolidColorBrush(Color.FromRgb(11, 107, 203));
-        accent.Freeze();
-        accentSoft.Freeze();
+        var ink = new SolidColorBrush(Color.FromRgb(27, 42, 56));
+        var headingInk = new SolidColorBrush(Color.FromRgb(11, 107, 203));
+        ink.Freeze();
+        headingInk.Freeze();
 
         foreach (var section in sections)
         {
@@ -121,14 +121,14 @@ public static class HelpDocument
             {
                 FontWeight = FontWeights.SemiBold,
                 FontSize = section.Level <= 1 ? 22 : section.Level == 2 ? 17 : 14.5,
-                Foreground = accentSoft,
+                Foreground = headingInk,
                 Margin = new Thickness(0, section.Level <= 2 ? 16 : 12, 0, 6),
                 TextWrapping = TextWrapping.Wrap,
                 Tag = section,
             };
             foreach (var run in Inlines(section.Title, highlight)) heading.Inlines.Add(run);
             page.Children.Add(heading);
-            AddBody(page, section.Markdown, highlight, accent);
+            AddBody(page, section.Markdown, highlight, ink);
         }
         return page;
     }

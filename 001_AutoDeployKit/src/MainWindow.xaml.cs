@@ -123,10 +123,10 @@ public partial class MainWindow : Window
 
         _serviceMode = false;
         var library = PackageLibrary.Load(null, out var warning);
-        var lists2 = TargetListStore.Load(null, out listWarn);
-        var history2 = HistoryStore.Load(null, out histWarn);
+        var localLists = TargetListStore.Load(null, out listWarn);
+        var localHistory = HistoryStore.Load(null, out histWarn);
         libWarn ??= warning;
-        return (library, lists2, history2);
+        return (library, localLists, localHistory);
     }
 
     // Jobs queued in the 1.5 local history while the service was down are copied into the service
@@ -256,8 +256,7 @@ public partial class MainWindow : Window
         var mismatch = VersionInfo.Mismatch;
         VersionText.Foreground = mismatch
             ? Ui.RedFg
-            : new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb(0x5A, 0x6A, 0x7A));
+            : Ui.GrayFg;
         VersionText.FontWeight = mismatch ? FontWeights.SemiBold : FontWeights.Normal;
         VersionText.ToolTip = mismatch
             ? $"The app is {VersionInfo.Short} but the service is {VersionInfo.ServiceVersion}. " +
@@ -476,11 +475,11 @@ public partial class MainWindow : Window
         if (kind == TreeKind.Package)
         {
             var menu = new ContextMenu();
-            var pkg = title;
+            var packageName = title;
             var deploy = new MenuItem { Header = "Deploy Now..." };
-            deploy.Click += (_, _) => { if (!ConfirmLeavePackage()) return; SelectByKey("pkg:" + pkg); ShowSelection(); DeployNow_Click(this, new RoutedEventArgs()); };
+            deploy.Click += (_, _) => { if (!ConfirmLeavePackage()) return; SelectByKey("pkg:" + packageName); ShowSelection(); DeployNow_Click(this, new RoutedEventArgs()); };
             var scheduleItem = new MenuItem { Header = "Schedule..." };
-            scheduleItem.Click += (_, _) => SchedulePackage(pkg);
+            scheduleItem.Click += (_, _) => SchedulePackage(packageName);
             menu.Items.Add(deploy);
             menu.Items.Add(scheduleItem);
             item.ContextMenu = menu;

@@ -215,13 +215,13 @@ namespace AutoDeployKit.ServiceUi
             var folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AutoDeployKit");
             try
             {
-                var j = (string f) => System.IO.File.Exists(System.IO.Path.Combine(folder, f)) ? System.IO.File.ReadAllText(System.IO.Path.Combine(folder, f)) : "";
+                var readFile = (string f) => System.IO.File.Exists(System.IO.Path.Combine(folder, f)) ? System.IO.File.ReadAllText(System.IO.Path.Combine(folder, f)) : "";
                 var result = await _svc.CallAsync<MigrateResult>("migrate.import", new MigrateImportRequest
                 {
                     Source = folder + " (by " + Environment.UserName + ")",
-                    LibraryJson = j("library.json"),
-                    TargetListsJson = j("target-lists.json"),
-                    HistoryJson = j("history.json"),
+                    LibraryJson = readFile("library.json"),
+                    TargetListsJson = readFile("target-lists.json"),
+                    HistoryJson = readFile("history.json"),
                 });
                 MessageBox.Show(this, "Imported " + result.Summary + "." + (result.Notes.Count > 0 ? "\n\n" + string.Join("\n", result.Notes.Take(10)) : "")
                     + "\n\nRestart AutoDeployKit to see imported packages and lists.", "Import 1.5 data", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -420,13 +420,13 @@ internal static class ColorDrawings
     private static void DrawJobs(DrawingContext dc)
     {
         // three stacked status rows with a green, a blue and a red dot
-        var bars = new[] { Rgb(46, 157, 74), Rgb(11, 107, 203), Rgb(196, 43, 28) };
+        var dotColors = new[] { Rgb(46, 157, 74), Rgb(11, 107, 203), Rgb(196, 43, 28) };
         for (int i = 0; i < 3; i++)
         {
             var y = 5 + i * 8;
             var rect = new Rect(3, y, 26, 6.5);
             dc.DrawRoundedRectangle(Brushes.White, Pen(Rgb(90, 106, 122), 0.8), rect, 1.6, 1.6);
-            dc.DrawEllipse(Brush(bars[i]), null, new Point(rect.X + 4, rect.Y + 3.25), 2, 2);
+            dc.DrawEllipse(Brush(dotColors[i]), null, new Point(rect.X + 4, rect.Y + 3.25), 2, 2);
             dc.DrawRectangle(Brush(Rgb(197, 208, 220)), null, new Rect(rect.X + 8, rect.Y + 2.4, 14, 1.8));
         }
     }

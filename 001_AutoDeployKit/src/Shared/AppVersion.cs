@@ -27,10 +27,10 @@ namespace AutoDeployKit.Shared
             Display.Contains('-') ? Display[(Display.IndexOf('-') + 1)..] : "";
 
         // True for a pre-release version, one with a suffix.
-        public static bool IsDev => Suffix.Length > 0;
+        public static bool IsPreRelease => Suffix.Length > 0;
 
         // "1.0.0" for a release, "1.0.0 (beta.4)" otherwise - title bars, updater.
-        public static string Title => IsDev ? $"{Numeric} ({Suffix})" : Numeric;
+        public static string Title => IsPreRelease ? $"{Numeric} ({Suffix})" : Numeric;
 
         public static string BuildId => Split(Info).Build is { Length: > 0 } b ? b : "local";
 

@@ -347,8 +347,8 @@ namespace AutoDeployKit
 
         private void DetectCode_Click(object sender, RoutedEventArgs e)
         {
-            string package = SourceFile.Validate(SourceFile.Clean(PackageBox.Text), "The .msi package");
-            if (package != null) { MessageBox.Show(Window.GetWindow(this), package, "Detect product code", MessageBoxButton.OK, MessageBoxImage.Information); return; }
+            string problem = SourceFile.Validate(SourceFile.Clean(PackageBox.Text), "The .msi package");
+            if (problem != null) { MessageBox.Show(Window.GetWindow(this), problem, "Detect product code", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             if (!AutoFillProductCode(onlyIfEmpty: false))
             {
                 MessageBox.Show(Window.GetWindow(this), "Could not read the ProductCode from this MSI. Enter it manually.",

@@ -95,16 +95,15 @@ namespace AutoDeployKit
         private void LoadList_Click(object sender, RoutedEventArgs e)
         {
             var picked = PickListsDialog.Choose(
-                Window.GetWindow(this), ListsProvider?.Invoke() ?? (IReadOnlyList<TargetList>)[]);
+                Window.GetWindow(this), ListsProvider?.Invoke() ?? []);
             if (picked == null) return;
             Choose(picked.SelectMany(l => l.Hosts).Distinct(StringComparer.OrdinalIgnoreCase).ToList());
         }
 
         private void Import_Click(object sender, RoutedEventArgs e)
         {
-            var text = Box.Text;
             var dlg = new ImportTargetsDialog(
-                TargetImport.Parse(text).Hosts.Concat(ExistingProvider?.Invoke() ?? []))
+                TargetImport.Parse(Box.Text).Hosts.Concat(ExistingProvider?.Invoke() ?? []))
             {
                 Owner = Window.GetWindow(this),
             };

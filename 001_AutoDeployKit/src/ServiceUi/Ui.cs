@@ -37,8 +37,7 @@ namespace AutoDeployKit.ServiceUi
 
         public static void Error(Window owner, Exception ex, string title = "AutoDeployKit Service")
         {
-            var msg = ex is ServiceCallException se ? se.Message : ex.Message;
-            MessageBox.Show(owner, msg, title, MessageBoxButton.OK, (ex is ServiceCallException se2 && se2.Code == "invalid") ? MessageBoxImage.Information : MessageBoxImage.Warning);
+            MessageBox.Show(owner, ex.Message, title, MessageBoxButton.OK, (ex is ServiceCallException se && se.Code == "invalid") ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }
 
         /// <summary>Shows a friendly "service not running" dialog when there is no live service.</summary>

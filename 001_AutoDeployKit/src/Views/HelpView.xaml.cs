@@ -120,7 +120,7 @@ public partial class HelpView : UserControl
         var dlg = new SaveFileDialog
         {
             Title = "Save AutoDeployKit help",
-            FileName = "AutoDeployKit-Help.txt",
+            FileName = HelpDocument.HelpFileName,
             DefaultExt = ".txt",
             Filter = "Text file (*.txt)|*.txt|All files (*.*)|*.*",
             OverwritePrompt = true,
@@ -142,12 +142,12 @@ public partial class HelpView : UserControl
     {
         try
         {
-            var path = Path.Combine(AppContext.BaseDirectory, "AutoDeployKit-Help.txt");
+            var path = Path.Combine(AppContext.BaseDirectory, HelpDocument.HelpFileName);
             if (!File.Exists(path))
             {
                 var temp = Path.Combine(Path.GetTempPath(), "AutoDeployKit");
                 Directory.CreateDirectory(temp);
-                path = Path.Combine(temp, "AutoDeployKit-Help.txt");
+                path = Path.Combine(temp, HelpDocument.HelpFileName);
                 File.WriteAllText(path, HelpDocument.LoadPlainText(), new System.Text.UTF8Encoding(true));
             }
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });

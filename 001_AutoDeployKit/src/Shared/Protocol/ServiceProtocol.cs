@@ -47,10 +47,6 @@ public sealed class RunbookStepDto
     public string? PackageName { get; set; }
     public bool StopOnError { get; set; } = true;
     public int RebootWaitMinutes { get; set; } = 15;
-
-    public RunbookStepDto()
-    {
-    }
 }
 
 /// <summary>A reusable, named, ordered list of steps.</summary>

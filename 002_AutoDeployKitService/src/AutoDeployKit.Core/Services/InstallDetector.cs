@@ -32,9 +32,9 @@ internal static class InstallDetector
     static (bool, string) CheckProductCode(WmiRemoteExecutor wmi, string productCode)
     {
         var registry = wmi.OpenRegistry(64);   // product codes are HKLM / 64-bit — never a user's HKCU
-        foreach (var hive in new[] { UninstallKey, UninstallKeyWow })
+        foreach (var uninstallKey in new[] { UninstallKey, UninstallKeyWow })
         {
-            var key = $@"{hive}\{productCode}";
+            var key = $@"{uninstallKey}\{productCode}";
             if (!registry.KeyExists(key)) continue;
 
             // Beyond key-exists, surface the DisplayName and DisplayVersion so the evidence shows

@@ -33,8 +33,8 @@ public static class MsiInfo
             record = view.Fetch();
             if (record == null) return null;
 
-            var code = (string)record.StringData(1);
-            return string.IsNullOrWhiteSpace(code) ? null : code.Trim();
+            var value = (string)record.StringData(1);
+            return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
         }
         catch
         {
@@ -42,9 +42,9 @@ public static class MsiInfo
         }
         finally
         {
-            foreach (var ico in (object?[])[record, view, database, installer])
-                if (ico != null && Marshal.IsComObject(ico))
-                    Marshal.FinalReleaseComObject(ico);
+            foreach (var comObject in (object?[])[record, view, database, installer])
+                if (comObject != null && Marshal.IsComObject(comObject))
+                    Marshal.FinalReleaseComObject(comObject);
         }
     }
 }

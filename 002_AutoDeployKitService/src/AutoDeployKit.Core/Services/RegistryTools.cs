@@ -222,7 +222,7 @@ public static class RegistryTools
     public static object ParseData(RegistryEntry e) => e.ValueType switch
     {
         RegistryValueType.DWord      => (uint)(TryParseNumber(e.Data, uint.MaxValue, out var d) ? d : 0),
-        RegistryValueType.QWord      => (ulong)(TryParseNumber(e.Data, ulong.MaxValue, out var q) ? q : 0),
+        RegistryValueType.QWord      => TryParseNumber(e.Data, ulong.MaxValue, out var q) ? q : 0,
         RegistryValueType.MultiString => SplitLines(e.Data).ToArray(),
         RegistryValueType.Binary     => TryParseHex(e.Data, out var b, out _) ? b : [],
         _                            => e.Data ?? "",
@@ -345,10 +345,9 @@ public static class RegistryTools
         string? currentKey = null;
         int lineNo = 0;
 
-        foreach (var rawLine in lines)
+        foreach (var line in lines)
         {
             lineNo++;
-            var line = rawLine;
             if (line.Length == 0) continue;
             if (line.StartsWith(';')) continue;                                   // comment
             if (line.StartsWith("Windows Registry Editor", StringComparison.OrdinalIgnoreCase)) continue;
@@ -393,17 +392,17 @@ public static class RegistryTools
             }
             else if (line.StartsWith('"'))
             {
-                int nameEndOpen = 1;
+                int nameEnd = 1;
                 var nb = new StringBuilder();
-                while (nameEndOpen < line.Length && line[nameEndOpen] != '"')
+                while (nameEnd < line.Length && line[nameEnd] != '"')
                 {
-                    if (line[nameEndOpen] == '\\' && nameEndOpen + 1 < line.Length) nameEndOpen++;
-                    nb.Append(line[nameEndOpen]);
-                    nameEndOpen++;
+                    if (line[nameEnd] == '\\' && nameEnd + 1 < line.Length) nameEnd++;
+                    nb.Append(line[nameEnd]);
+                    nameEnd++;
                 }
-                if (nameEndOpen >= line.Length) { r.Warnings.Add($"Skipped a malformed value line: {Trunc(line)}"); continue; }
+                if (nameEnd >= line.Length) { r.Warnings.Add($"Skipped a malformed value line: {Trunc(line)}"); continue; }
                 name = nb.ToString();
-                rest = line[(nameEndOpen + 1)..].TrimStart();
+                rest = line[(nameEnd + 1)..].TrimStart();
             }
             else
             {

@@ -91,7 +91,7 @@ internal static class RemoteCommandBuilder
         // result.txt appears only once the runner has finished: the exit code is written to a
         // temporary file first and then renamed, so the service never reads a half-written file.
         sb.AppendLine($">\"{Join(remoteDir, "result.tmp")}\" echo %RC%");
-        sb.AppendLine($"ren \"{Join(remoteDir, "result.tmp")}\" \"result.txt\"");
+        sb.AppendLine($"ren \"{Join(remoteDir, "result.tmp")}\" \"{RemoteJob.ResultName}\"");
         sb.AppendLine("exit /b %RC%");
         return sb.ToString().Replace("\r\n", "\n").Replace("\n", "\r\n");
     }

@@ -94,8 +94,7 @@ internal sealed class WmiRemoteExecutor
         {
             using (mo)
             {
-                var version = mo["Version"] as string;
-                return (true, version);
+                return (true, mo["Version"] as string);
             }
         }
         return (false, null);

@@ -9,7 +9,7 @@ namespace AutoDeployKit.Services;
 internal sealed class RemoteRegistry
 {
     /// <summary>HKEY_LOCAL_MACHINE as the unsigned DWORD StdRegProv expects.</summary>
-    private const uint HKEY_LOCAL_MACHINE = unchecked((uint)0x80000002);
+    private const uint HKEY_LOCAL_MACHINE = 0x80000002;
     /// <summary>StdRegProv return value for "registry key or value not found".</summary>
     private const uint ErrorFileNotFound = 2;
 
@@ -115,8 +115,8 @@ internal sealed class RemoteRegistry
 
     private static uint Hdef(RegistryHive h) => h switch
     {
-        RegistryHive.ClassesRoot => unchecked((uint)0x80000000),
-        RegistryHive.Users => unchecked((uint)0x80000003),
+        RegistryHive.ClassesRoot => 0x80000000,
+        RegistryHive.Users => 0x80000003,
         _ => HKEY_LOCAL_MACHINE,
     };
 

@@ -117,7 +117,7 @@ public sealed class ServiceClient : IDisposable
 
         Drop();
         var pipe = new NamedPipeClientStream(
-            ".", "AutoDeployKit.Service.v2", PipeDirection.InOut, PipeOptions.Asynchronous,
+            ".", PipeProtocol.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous,
             TokenImpersonationLevel.Identification);
         try
         {

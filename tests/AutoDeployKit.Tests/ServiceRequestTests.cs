@@ -87,7 +87,7 @@ public class ServiceRequestTests
     {
         using var s = new TestService();
         var status = s.Get<ServiceStatusDto>("status");
-        Assert.Equal(s.Db.Path_, status.DatabasePath);
+        Assert.Equal(s.Db.FilePath, status.DatabasePath);
         if (!OperatingSystem.IsWindows()) Assert.Equal(Environment.UserName, status.ServiceAccount);
         Assert.Equal(@"PC\admin", status.CallerName);
         Assert.Equal(AccessMode.Administrators, status.AccessMode);

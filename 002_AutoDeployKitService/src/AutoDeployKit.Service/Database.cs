@@ -8,7 +8,7 @@ using AutoDeployKit.Shared;
 
 namespace AutoDeployKit.ServiceHost;
 
-// The Service's SQLite database (ADK-SVC § 6.4). WAL mode, one file, schema
+// The Service's SQLite database. WAL mode, one file, schema
 // versioned in meta.
 //
 // A database stamped with an older schema version (or not stamped at all) is
@@ -20,7 +20,7 @@ public sealed class Database
 
     public Database(string path)
     {
-        Path_ = path;
+        FilePath = path;
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = path,
@@ -31,7 +31,7 @@ public sealed class Database
         _connectionString = builder.ToString();
     }
 
-    public string Path_ { get; }
+    public string FilePath { get; }
     private readonly string _connectionString;
 
     public SqliteConnection Open()
@@ -67,7 +67,7 @@ public sealed class Database
         return isNew;
     }
 
-    // ---- schema evolution (ADK-SVC §6.9) ----
+    // ---- schema evolution ----
 
     private void Migrate(SqliteConnection c, bool isNew)
     {
@@ -184,7 +184,7 @@ public sealed class Database
         Exec(c, "INSERT INTO meta(key,value) VALUES($k,$v) ON CONFLICT(key) DO UPDATE SET value=excluded.value",
             ("$k", key), ("$v", value));
 
-    // ---- settings (ADK-SVC §6.5 notification thresholds) ----
+    // ---- settings ----
 
     public string? GetSetting(string key)
     {
@@ -216,7 +216,7 @@ public sealed class Database
         catch { /* audit must never break an operation */ }
     }
 
-    // ---- package library + folders (ADK-SVC §4.3 / §6.3) ----
+    // ---- package library + folders ----
 
     public (List<PackageEntry> Packages, List<string> Folders) GetLibrary()
     {
@@ -257,7 +257,7 @@ ON CONFLICT(name) DO UPDATE SET folder=excluded.folder, package_type=excluded.pa
         return json is null ? null : JsonSerializer.Deserialize<PackageEntry>(json, EntryJson);
     }
 
-    // ---- target lists (ADK-SVC §4.4 / §6.3) ----
+    // ---- target lists ----
 
     public List<TargetListDto> GetTargetLists()
     {
@@ -295,7 +295,7 @@ ON CONFLICT(name) DO UPDATE SET folder=excluded.folder, package_type=excluded.pa
                 ("$n", l.Name.Trim()), ("$h", host), ("$o", i++));
     }
 
-    // ---- credential profiles (ADK-SVC §5.3) ----
+    // ---- credential profiles ----
 
     public List<CredentialProfileDto> GetProfiles()
     {
@@ -350,7 +350,7 @@ FROM credential_profiles p ORDER BY p.name COLLATE NOCASE",
         Exec(c, "DELETE FROM credential_profiles WHERE id=$i", ("$i", id));
     }
 
-    // ---- runbooks (ADK-200) ----
+    // ---- runbooks ----
 
     public List<RunbookDto> GetRunbooks()
     {
@@ -358,8 +358,8 @@ FROM credential_profiles p ORDER BY p.name COLLATE NOCASE",
         var books = Query(c, "SELECT id,name,description,updated_at FROM runbooks ORDER BY name COLLATE NOCASE",
             r => new RunbookDto { Id = r.GetInt64(0), Name = r.GetString(1), Description = r.GetString(2), UpdatedAt = Date(r, "updated_at") ?? DateTime.MinValue });
         var steps = Query(c, "SELECT runbook_id,kind,package_name,stop_on_error,reboot_wait_minutes FROM runbook_steps ORDER BY runbook_id, ord",
-            r => (r.GetInt64(0), new RunbookStepDto { Kind = Enum.TryParse<RunbookStepKind>(r.GetString(1), out var k) ? k : RunbookStepKind.Package, PackageName = r.IsDBNull(2) ? null : r.GetString(2), StopOnError = r.GetInt64(3) != 0, RebootWaitMinutes = (int)r.GetInt64(4) }));
-        foreach (var b in books) b.Steps = steps.Where(s => s.Item1 == b.Id).Select(s => s.Item2).ToList();
+            r => (RunbookId: r.GetInt64(0), Step: new RunbookStepDto { Kind = Enum.TryParse<RunbookStepKind>(r.GetString(1), out var k) ? k : RunbookStepKind.Package, PackageName = r.IsDBNull(2) ? null : r.GetString(2), StopOnError = r.GetInt64(3) != 0, RebootWaitMinutes = (int)r.GetInt64(4) }));
+        foreach (var b in books) b.Steps = steps.Where(s => s.RunbookId == b.Id).Select(s => s.Step).ToList();
         return books;
     }
 
@@ -394,7 +394,7 @@ FROM credential_profiles p ORDER BY p.name COLLATE NOCASE",
         Exec(c, "DELETE FROM runbooks WHERE id=$i", ("$i", id));
     }
 
-    // ---- schedules (ADK-SVC §5) ----
+    // ---- schedules ----
 
     private static ScheduleDto MapSchedule(SqliteDataReader r) => new()
     {
@@ -488,7 +488,7 @@ VALUES($n,$e,$k,$in,$tl,$h,$cm,$cp,$r,$sa,$dw,$dm,$c,$ro,$ri,$re,$nr,$by,$u)", a
 
     private const string ScheduleSelect = "SELECT s.*, (SELECT status FROM jobs j WHERE j.id = s.last_job_id) AS last_status FROM schedules s";
 
-    // ---- access settings (ADK-SVC §8) ----
+    // ---- access settings ----
 
     public AccessSettingsDto GetAccess()
     {
@@ -511,7 +511,7 @@ VALUES($n,$e,$k,$in,$tl,$h,$cm,$cp,$r,$sa,$dw,$dm,$c,$ro,$ri,$re,$nr,$by,$u)", a
         t.Commit();
     }
 
-    // ---- migration log (ADK-SVC §10.5) ----
+    // ---- migration log ----
 
     public void LogMigration(string source, string summary)
     {
@@ -828,7 +828,7 @@ ON CONFLICT(job_id,target) DO UPDATE SET status=excluded.status, exit_code=exclu
         var targets = Query(c, @"SELECT job_id, target, status, exit_code, message, log_path, local_log, finished_at, next_retry_at, steps,
   items_done, items_skipped, items_failed
 FROM job_targets WHERE job_id IN (SELECT id FROM jobs ORDER BY created_at DESC LIMIT $l) ORDER BY job_id, ord",
-            r => (JobId: r.GetString(0), T: new HistoryTarget
+            r => (JobId: r.GetString(0), Target: new HistoryTarget
             {
                 Target = r.GetString(1),
                 Status = MapStatus(r.GetString(2)),
@@ -841,7 +841,7 @@ FROM job_targets WHERE job_id IN (SELECT id FROM jobs ORDER BY created_at DESC L
                 ItemsSkipped = r.IsDBNull(11) ? null : (int)r.GetInt64(11),
                 ItemsFailed = r.IsDBNull(12) ? null : (int)r.GetInt64(12),
             }), ("$l", Math.Clamp(limit, 1, 5000)));
-        var byJob = targets.GroupBy(x => x.JobId).ToDictionary(g => g.Key, g => g.Select(x => x.T).ToList());
+        var byJob = targets.GroupBy(x => x.JobId).ToDictionary(g => g.Key, g => g.Select(x => x.Target).ToList());
         return jobs.Select(j => new HistoryJob
         {
             Id = j.Id,

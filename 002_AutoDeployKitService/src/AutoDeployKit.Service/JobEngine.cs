@@ -175,7 +175,7 @@ public sealed class JobEngine : BackgroundService
             // the audit trail says exactly which identity was used.
             var pid = s.CredentialMode switch
             {
-                CredentialMode.ServiceAccount => (long?)null,
+                CredentialMode.ServiceAccount => null,
                 CredentialMode.Profile => s.CredentialProfileId,
                 _ => listProfile,
             };
@@ -315,10 +315,10 @@ public sealed class JobEngine : BackgroundService
             {
                 var secret = _db.GetProfileSecret(pid);
                 if (secret == null) { Fail(job, host, "The credential profile for this target was deleted."); return; }
-                if (!CredentialVault.CanDecrypt(secret.Value.Item2, secret.Value.Item3, out var why))
-                { Fail(job, host, $"Credential profile \"{secret.Value.Item4}\" cannot be used: {why}"); return; }
+                if (!CredentialVault.CanDecrypt(secret.Value.Secret, secret.Value.ProtectedBy, out var why))
+                { Fail(job, host, $"Credential profile \"{secret.Value.Name}\" cannot be used: {why}"); return; }
 
-                credential = CredentialVault.Open(secret.Value.Item1, secret.Value.Item2);
+                credential = CredentialVault.Open(secret.Value.UserName, secret.Value.Secret);
             }
 
             // Reachability first: unreachable vs access denied.
@@ -493,17 +493,17 @@ public sealed class JobEngine : BackgroundService
 
                     if (ok && result.Status == DeploymentStatus.InstalledRebooting)
                     {
-                        var back = WaitForRestart(host, credential, bootBefore, step.RebootWaitMinutes, ct);
-                        lines.Add("   restart: " + back.message);
-                        ok = back.back;
+                        var restart = WaitForRestart(host, credential, bootBefore, step.RebootWaitMinutes, ct);
+                        lines.Add("   restart: " + restart.message);
+                        ok = restart.back;
                     }
                 }
             }
             else
             {
-                var rb2 = RebootAndWait(host, credential, step.RebootWaitMinutes, ct);
-                ok = rb2.back;
-                lines.Add($"{i + 1}. Reboot and wait: {rb2.message}");
+                var reboot = RebootAndWait(host, credential, step.RebootWaitMinutes, ct);
+                ok = reboot.back;
+                lines.Add($"{i + 1}. Reboot and wait: {reboot.message}");
             }
 
             if (!ok)

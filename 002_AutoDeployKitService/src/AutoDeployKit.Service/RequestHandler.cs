@@ -244,10 +244,10 @@ public sealed class RequestHandler
             case "serviceAccount.set":
             {
                 var change = Args<ServiceAccountChange>(r);
-                var log = ServiceAccountManager.Change(change);
+                var message = ServiceAccountManager.Change(change);
                 change.Password = null;
                 _db.Audit(by, "serviceAccount.set", change.Account);
-                return Ok(log);
+                return Ok(message);
             }
 
             case "migrate.scan":
@@ -312,7 +312,7 @@ public sealed class RequestHandler
                     MachineName = Environment.MachineName,
                     ServiceAccount = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName,
                     RunningAsWindowsService = WindowsServiceHelpers.IsWindowsService(),
-                    DatabasePath = _db.Path_,
+                    DatabasePath = _db.FilePath,
                     StartedAt = _startedAt,
                     RunningJobs = Math.Max(running, _engine.RunningCount),
                     TargetsWaitingRetry = waiting,

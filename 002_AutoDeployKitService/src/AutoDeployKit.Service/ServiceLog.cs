@@ -6,7 +6,7 @@ public static class ServiceLog
     private static readonly object Gate = new();
     private static string? _folder;
 
-    public static bool Console { get; set; }
+    public static bool EchoToConsole { get; set; }
 
     public static void Init(string folder)
     {
@@ -30,7 +30,7 @@ public static class ServiceLog
     private static void Write(string level, string message)
     {
         var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {level} {message}";
-        if (Console) System.Console.WriteLine(line);
+        if (EchoToConsole) System.Console.WriteLine(line);
         if (_folder is null) return;
         lock (Gate)
         {

@@ -28,14 +28,14 @@ public static class CredentialVault
 
     public static byte[] Protect(string password)
     {
-        var chars = Encoding.UTF8.GetBytes(password);
+        var bytes = Encoding.UTF8.GetBytes(password);
         try
         {
-            return ProtectedData.Protect(chars, Entropy, DataProtectionScope.CurrentUser);
+            return ProtectedData.Protect(bytes, Entropy, DataProtectionScope.CurrentUser);
         }
         finally
         {
-            Array.Clear(chars);
+            Array.Clear(bytes);
         }
     }
 

@@ -51,7 +51,7 @@ public sealed class PipeServer : BackgroundService
         try
         {
             return NamedPipeServerStreamAcl.Create(
-                "AutoDeployKit.Service.v2", PipeDirection.InOut, MaxInstances,
+                PipeProtocol.PipeName, PipeDirection.InOut, MaxInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536,
                 AccessControl.BuildPipeSecurity());
         }
@@ -59,7 +59,7 @@ public sealed class PipeServer : BackgroundService
         {
             // A plain current-user pipe still only accepts local connections; never used without --test-mode.
             ServiceLog.Warn("Pipe ACL not applied (test mode): " + ex.Message);
-            return new NamedPipeServerStream("AutoDeployKit.Service.v2", PipeDirection.InOut, MaxInstances,
+            return new NamedPipeServerStream(PipeProtocol.PipeName, PipeDirection.InOut, MaxInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         }
     }

@@ -19,10 +19,10 @@ public static class Program
     public static int Main(string[] args)
     {
         TestMode = args.Contains("--test-mode", StringComparer.OrdinalIgnoreCase);
-        ServiceLog.Console = args.Contains("--console", StringComparer.OrdinalIgnoreCase) || TestMode;
+        ServiceLog.EchoToConsole = args.Contains("--console", StringComparer.OrdinalIgnoreCase) || TestMode;
 
-        int di = Array.FindIndex(args, a => a.Equals("--data", StringComparison.OrdinalIgnoreCase));
-        if (di >= 0 && di + 1 < args.Length) DataPaths.Override(args[di + 1]);
+        int dataIndex = Array.FindIndex(args, a => a.Equals("--data", StringComparison.OrdinalIgnoreCase));
+        if (dataIndex >= 0 && dataIndex + 1 < args.Length) DataPaths.Override(args[dataIndex + 1]);
 
         DataPaths.Ensure();
         ServiceLog.Init(DataPaths.LogFolder);
@@ -56,7 +56,7 @@ public static class Program
         // --- a database crossed a schema version: add the 1.5 history jobs it does not hold yet ---
         if (db.UpgradedFromOlderSchema)
         {
-            ServiceLog.Info($"Database upgraded to schema 2 for AutoDeployKit {RequestHandler.Version}.");
+            ServiceLog.Info($"Database upgraded to schema {Database.SchemaVersion} for AutoDeployKit {RequestHandler.Version}.");
             try
             {
                 int topUp = migration.TopUpHistory();
@@ -73,7 +73,7 @@ public static class Program
             Args = Array.Empty<string>(),
             ContentRootPath = AppContext.BaseDirectory
         });
-        builder.Services.AddWindowsService(o => o.ServiceName = "AutoDeployKitService");
+        builder.Services.AddWindowsService(o => o.ServiceName = ServiceAccountManager.ServiceName);
         builder.Logging.ClearProviders(); // our own log file instead
         builder.Services.AddSingleton(db);
         builder.Services.AddSingleton(migration);

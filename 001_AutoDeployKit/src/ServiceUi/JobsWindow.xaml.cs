@@ -70,7 +70,7 @@ public partial class JobsWindow : Window
                 (FailedOnlyBox.IsChecked == true || FinishedBox.IsChecked == true ? "" : "Nothing running or waiting? Tick \"Include finished jobs\" or open All Deployments. ") +
                 "Refreshes every 10 seconds.";
 
-            if (jobs.Count == 0) TargetGrid.ItemsSource = null;
+            if (jobs.Count == 0) { TargetGrid.ItemsSource = null; _selectedId = null; }
             if (_selectedId != null) await LoadTargetsAsync(_selectedId);
         }
         catch (Exception ex) { StatusLine.Text = ex.Message; }

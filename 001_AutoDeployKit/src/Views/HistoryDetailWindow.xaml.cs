@@ -48,7 +48,8 @@ public partial class HistoryDetailWindow : Window
         sb.AppendLine(TitleText.Text + "\n" + SubText.Text + "\n");
         foreach (var t in _job.Targets)
             sb.AppendLine($"{t.Target}\t{t.StatusText}\t{t.Message}");
-        try { System.Windows.Clipboard.SetText(sb.ToString()); } catch { }
+        try { System.Windows.Clipboard.SetText(sb.ToString()); }
+        catch (System.Exception ex) { MessageBox.Show(this, "Could not copy to the clipboard:\n" + ex.Message, "Copy", MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 
     private sealed class Row

@@ -1468,7 +1468,7 @@ public partial class MainWindow : Window
                 if (Job.FinishedAt is null && Job.Targets.Count > 0 && Job.Targets.Any(t => t.FinishedAt is null))
                     return "In progress";
                 if (Cancelled > 0 && Succeeded == 0 && Failed == 0) return "Cancelled";
-                if (Failed == 0 && Cancelled == 0 && (Succeeded > 0 || Skipped == TargetCount)) return "Succeeded";
+                if (Failed == 0 && Cancelled == 0 && (Succeeded > 0 || (TargetCount > 0 && Skipped == TargetCount))) return "Succeeded";
                 if (Succeeded == 0 && Failed > 0) return "Failed";
                 if (Succeeded > 0 && (Failed > 0 || Cancelled > 0)) return "Partial";
                 return TargetCount == 0 ? "Empty" : "Completed";

@@ -673,6 +673,7 @@ public partial class DeployWindow : Window
     private sealed class TargetRow : INotifyPropertyChanged
     {
         private int? _exit;
+        private DeploymentStatus? _result;
         private string _status = "Queued";
         private string _message = "";
         private string _dns = "—";
@@ -683,7 +684,13 @@ public partial class DeployWindow : Window
         public TargetRow(string target) => Target = target;
 
         public string Target { get; }
-        public DeploymentStatus? ResultStatus { get; set; }
+        public DeploymentStatus? ResultStatus
+        {
+            get => _result;
+            set { _result = value; FinishedAt = value == null ? null : DateTime.Now; }
+        }
+
+        public DateTime? FinishedAt { get; private set; }
         public TargetReadyStatus? ReadyStatus { get; set; }
         public string? LogFilePath { get; set; }
         public string? LocalLogCopyPath { get; set; }
@@ -745,8 +752,8 @@ public partial class DeployWindow : Window
         public bool IsFailed => ResultStatus is >= DeploymentStatus.Failed and <= DeploymentStatus.Queued
                                 || Status == "Failed";
 
-        public bool IsSuccess => ResultStatus is DeploymentStatus.Installed or DeploymentStatus.Skipped
-                                 or DeploymentStatus.InstalledRebootRequired;
+        public bool IsSuccess => ResultStatus is DeploymentStatus.Installed
+                                 or DeploymentStatus.InstalledRebootRequired or DeploymentStatus.InstalledRebooting;
 
         public void Reset()
         {
@@ -786,7 +793,7 @@ public partial class DeployWindow : Window
             ItemsDone = ItemsDone,
             ItemsSkipped = ItemsSkipped,
             ItemsFailed = ItemsFailed,
-            FinishedAt = DateTime.Now
+            FinishedAt = FinishedAt
         };
 
         public event PropertyChangedEventHandler? PropertyChanged;

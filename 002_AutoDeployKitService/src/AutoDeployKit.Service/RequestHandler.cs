@@ -304,13 +304,14 @@ public sealed class RequestHandler
             {
                 var (running, waiting, failed) = _db.Counts();
                 var (schedules, runbooks, profiles, next) = _db.Totals();
+                using var identity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
                 return Ok(new ServiceStatusDto
                 {
                     ServiceVersion = Version,
                     BuildId = AppVersion.BuildId,
                     BuildDateUtc = AppVersion.BuildDateUtc,
                     MachineName = Environment.MachineName,
-                    ServiceAccount = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserName,
+                    ServiceAccount = identity?.Name ?? Environment.UserName,
                     RunningAsWindowsService = WindowsServiceHelpers.IsWindowsService(),
                     DatabasePath = _db.FilePath,
                     StartedAt = _startedAt,

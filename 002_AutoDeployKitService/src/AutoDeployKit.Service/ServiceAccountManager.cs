@@ -97,8 +97,9 @@ public static class ServiceAccountManager
         }
         catch { }
 
-        string me = WindowsIdentity.GetCurrent().Name;
-        bool isSystem = WindowsIdentity.GetCurrent().IsSystem;
+        using var identity = WindowsIdentity.GetCurrent();
+        string me = identity.Name;
+        bool isSystem = identity.IsSystem;
 
         return new ServiceAccountInfo
         {

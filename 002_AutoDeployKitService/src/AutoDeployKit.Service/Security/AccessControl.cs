@@ -100,7 +100,8 @@ public static class AccessControl
 
         // The pipe's creator, allowed explicitly so the service never locks itself out when it
         // runs as an account other than LocalSystem.
-        SecurityIdentifier self = WindowsIdentity.GetCurrent().User;
+        using var identity = WindowsIdentity.GetCurrent();
+        SecurityIdentifier self = identity.User;
         if (self != null)
             sec.AddAccessRule(new PipeAccessRule(self,
                 PipeAccessRights.FullControl, AccessControlType.Allow));

@@ -23,8 +23,10 @@ public static class CredentialVault
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("AutoDeployKit.CredentialProfiles.v2");
 
     /// <summary>SID of the account the service is running as. DPAPI binds to exactly this identity.</summary>
-    public static string ProtectedBy =>
-        WindowsIdentity.GetCurrent().User?.Value ?? "unknown";
+    public static string ProtectedBy
+    {
+        get { using var identity = WindowsIdentity.GetCurrent(); return identity.User?.Value ?? "unknown"; }
+    }
 
     public static byte[] Protect(string password)
     {

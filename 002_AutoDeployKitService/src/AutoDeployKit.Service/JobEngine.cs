@@ -601,8 +601,10 @@ public sealed class JobEngine : BackgroundService
             scope.Connect();
             using var q = new System.Management.ManagementObjectSearcher(scope,
                 new System.Management.ObjectQuery("SELECT LastBootUpTime FROM Win32_OperatingSystem"));
-            foreach (System.Management.ManagementObject o in q.Get())
-                return System.Management.ManagementDateTimeConverter.ToDateTime(o["LastBootUpTime"].ToString());
+            using var results = q.Get();
+            foreach (System.Management.ManagementObject o in results)
+                using (o)
+                    return System.Management.ManagementDateTimeConverter.ToDateTime(o["LastBootUpTime"].ToString());
         }
         catch { /* unreachable right now - callers poll, so just say "unknown" */ }
         return null;

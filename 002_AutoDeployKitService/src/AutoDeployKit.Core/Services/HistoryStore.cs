@@ -115,6 +115,8 @@ public sealed class HistoryStore
                 Jobs[index] = job;
             else
                 Jobs.Insert(0, job);
+            if (Jobs.Count > HistoryFile.MaxJobs)
+                Jobs = Jobs.Take(HistoryFile.MaxJobs).ToList();
 
             if (UpsertHandler != null)
             {
